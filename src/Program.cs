@@ -90,10 +90,16 @@ static class Program
                 // 0xffff is HWND_BROADCAST, so every top-level window receives the message, and
                 // the running copy's WndProc acts on it.
                 if (!created) { if (BringBack != 0) { PostMessage(new IntPtr(0xffff), BringBack, IntPtr.Zero, IntPtr.Zero); } return; }
-                var loader = Prepare();
-                using (var window = new GameWindow(loader)) System.Windows.Forms.Application.Run(window);
+                Run(Prepare());
             }
         } catch (Exception ex) { Error(ex); }
+    }
+    // Apart from Main, since Mono loads GameWindow's field types when it compiles the method that
+    // creates it, which would be before Resolve is registered.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void Run(string loader)
+    {
+        using (var window = new GameWindow(loader)) System.Windows.Forms.Application.Run(window);
     }
 }
 sealed class GameWindow : System.Windows.Forms.Form
