@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 using Xunit;
 
@@ -57,8 +56,7 @@ public class Tests
     }
     [Fact] public void PrepareWritesTheLoaderAndRewritesItWhenChanged()
     {
-        byte[] loader = Program.Get("loader.x64"); string hash;
-        using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(loader)).Replace("-", "");
+        byte[] loader = Program.Get("loader.x64"); var hash = (string)Call("Hash", loader);
         var folder = (string)Call("Prepare");
         Assert.Equal(Path.Combine(Program.Root, "Runtime", "x64-" + hash.Substring(0, 12)), folder);
         Assert.Equal(Program.Get("NOTICE"), File.ReadAllBytes(Path.Combine(folder, "NOTICE.txt")));
