@@ -72,4 +72,69 @@ public class Tests
             Assert.Equal(name, ((Assembly)Call("Resolve", null, new ResolveEventArgs(name + ", Version=1.0.0.0, Culture=neutral"))).GetName().Name);
         Assert.Null(Call("Resolve", null, new ResolveEventArgs("System.Xml")));
     }
+    static Action<GameWindow, Page> Send(params string[] lines) => (w, p) => { foreach (var line in lines) p.Lines.Add(line); };
+    static void Field(GameWindow w, string name, bool value) => typeof(GameWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(w, value);
+    static void WndProc(GameWindow w, int id) => typeof(GameWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w, new object[] {Message.Create(w.Handle, id, IntPtr.Zero, IntPtr.Zero)});
+
+    [Fact] public void BringBackRestoresAMinimizedWindowAndOtherMessagesGoToTheBase()
+    {
+        var state = FormWindowState.Minimized;
+        var output = Play((Loaded, (w, p) => { w.WindowState = state; WndProc(w, Program.BringBack); state = w.WindowState; WndProc(w, 0x10); })); // WM_CLOSE
+        Assert.Equal(FormWindowState.Normal, state);
+        Assert.Contains("script ", output);
+    }
+    [Fact] public void OnlyTheGameIsServedAndNavigatedTo()
+    {
+        var output = Play((Loaded, Send("request https://x.invalid/a.js", "navigate https://x.invalid/", "open https://x.invalid/")), ("blocked", (w, p) => w.Close()));
+        Assert.Contains("response https://x.invalid/a.js 204 No Content 0\ncancelled https://x.invalid/\nblocked https://x.invalid/", output);
+    }
+    [Fact] public void DeactivatingOrMinimizingPausesAndActivatingUnmutes()
+    {
+        var other = new Form();
+        var output = Play((Loaded, (w, p) => other.Show()), ("posted pause", (w, p) => { other.Close(); w.Activate(); }),
+            ("muted False", (w, p) => w.WindowState = FormWindowState.Minimized), ("muted False\nmuted True\nposted pause", (w, p) => w.Close()));
+        Assert.Contains("muted True\nposted pause\nmuted False\nmuted True\nposted pause\n", output);
+    }
+    [Fact] public void FullscreenCoversTheScreenAndComesBack()
+    {
+        var seen = new object[4];
+        Play((Loaded, (w, p) => { seen[0] = (w.Bounds, w.WindowState, w.FormBorderStyle); p.Lines.Add("message fullscreen"); }),
+            ("posted full", (w, p) => { seen[1] = (w.Bounds, w.FormBorderStyle); seen[2] = (Screen.FromControl(w).Bounds, FormBorderStyle.None); p.Lines.Add("message fullscreen"); }),
+            ("posted window", (w, p) => { seen[3] = (w.Bounds, w.WindowState, w.FormBorderStyle); w.Close(); }));
+        Assert.Equal(seen[2], seen[1]); Assert.Equal(seen[0], seen[3]);
+    }
+    [Fact] public void HomepageTellsThePageWhenItCannotBeOpened()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        try {
+            Environment.SetEnvironmentVariable("PATH", Program.Root);
+            Assert.Contains("posted failed", Play((Loaded, Send("message homepage")), ("posted failed", (w, p) => w.Close())));
+        } finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+    [Fact] public void ClosingSavesThePageThenCloses()
+    {
+        bool closed = false;
+        var output = Play((Loaded, (w, p) => { w.FormClosed += (s, a) => closed = true; w.Close(); }));
+        Assert.Contains("script if(started&&!modal.open)tick();save();", output);
+        Assert.True(closed);
+    }
+    [Fact] public void ACrashShowsTheMessageBoxAndExitsWithOne()
+    {
+        string box = null;
+        Play((Loaded, (w, p) => {
+            var timer = new Timer { Interval = 100, Enabled = true };
+            timer.Tick += (s, a) => { foreach (var f in Application.OpenForms.OfType<Form>().Where(f => f != w).ToList()) { box = f.Text; f.Close(); timer.Dispose(); } };
+            p.Lines.Add("crash");
+        }));
+        Assert.Equal(Program.Title, box); Assert.Equal(1, Environment.ExitCode);
+        Environment.ExitCode = 0;
+    }
+    [Fact] public void MessagesBeforeTheLoadOrWhileClosingAreIgnoredAndClosingStaysCancelled()
+    {
+        bool open = false;
+        var output = Play((Loaded, (w, p) => { Field(w, "ready", false); Send("message fullscreen", "request https://x.invalid/1")(w, p); }),
+            ("x.invalid/1", (w, p) => { Field(w, "ready", true); Field(w, "closing", true); Send("message fullscreen", "request https://x.invalid/2")(w, p); }),
+            ("x.invalid/2", (w, p) => { w.Close(); open = w.Visible; Application.ExitThread(); }));
+        Assert.DoesNotContain("posted full", output); Assert.DoesNotContain("script if", output); Assert.True(open);
+    }
 }

@@ -26,25 +26,19 @@ namespace Microsoft.Web.WebView2.Core
     }
     public class CoreWebView2Settings
     {
-        public bool AreBrowserAcceleratorKeysEnabled { get; set; }
-        public bool AreDefaultContextMenusEnabled { get; set; }
-        public bool AreDevToolsEnabled { get; set; }
-        public bool IsZoomControlEnabled { get; set; }
-        public bool IsPinchZoomEnabled { get; set; }
-        public bool IsStatusBarEnabled { get; set; }
-        public bool AreHostObjectsAllowed { get; set; }
+        public bool AreBrowserAcceleratorKeysEnabled, AreDefaultContextMenusEnabled, AreDevToolsEnabled, IsZoomControlEnabled, IsPinchZoomEnabled, IsStatusBarEnabled, AreHostObjectsAllowed;
     }
-    public class CoreWebView2WebResourceRequest { public string Uri { get; internal set; } }
+    public class CoreWebView2WebResourceRequest { public string Uri; }
     public class CoreWebView2WebResourceResponse { internal Stream Content; internal string Status, Headers; }
-    public class CoreWebView2NewWindowRequestedEventArgs : EventArgs { public bool Handled { get; set; } }
-    public class CoreWebView2NavigationStartingEventArgs : EventArgs { public string Uri { get; internal set; } public bool Cancel { get; set; } }
-    public class CoreWebView2WebResourceRequestedEventArgs : EventArgs { public CoreWebView2WebResourceRequest Request { get; internal set; } public CoreWebView2WebResourceResponse Response { get; set; } }
-    public class CoreWebView2NavigationCompletedEventArgs : EventArgs { public bool IsSuccess { get; internal set; } public CoreWebView2WebErrorStatus WebErrorStatus { get; internal set; } }
-    public class CoreWebView2ProcessFailedEventArgs : EventArgs { public CoreWebView2ProcessFailedKind ProcessFailedKind { get; internal set; } }
+    public class CoreWebView2NewWindowRequestedEventArgs : EventArgs { public bool Handled; }
+    public class CoreWebView2NavigationStartingEventArgs : EventArgs { public string Uri; public bool Cancel; }
+    public class CoreWebView2WebResourceRequestedEventArgs : EventArgs { public CoreWebView2WebResourceRequest Request; public CoreWebView2WebResourceResponse Response; }
+    public class CoreWebView2NavigationCompletedEventArgs : EventArgs { public bool IsSuccess; public CoreWebView2WebErrorStatus WebErrorStatus; }
+    public class CoreWebView2ProcessFailedEventArgs : EventArgs { public CoreWebView2ProcessFailedKind ProcessFailedKind; }
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
         internal string Text;
-        public string Source { get; internal set; }
+        public string Source;
         public string TryGetWebMessageAsString() => Text;
     }
     public class CoreWebView2
