@@ -37,9 +37,9 @@ static class Program
     static System.Reflection.Assembly Resolve(object sender, ResolveEventArgs e)
     {
         var name = new System.Reflection.AssemblyName(e.Name).Name;
-        // Supplies only the two WebView2 assemblies, loaded from resources named after them. Any
+        // Supplies only the two WebView2 assemblies, loaded once from resources named after them. Any
         // other request returns null so normal resolution goes on.
-        return name == "Microsoft.Web.WebView2.Core" || name == "Microsoft.Web.WebView2.WinForms" ? System.Reflection.Assembly.Load(Get(name)) : null;
+        return name == "Microsoft.Web.WebView2.Core" || name == "Microsoft.Web.WebView2.WinForms" ? Array.Find(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == name) ?? System.Reflection.Assembly.Load(Get(name)) : null;
     }
     static string Hash(byte[] bytes)
     {

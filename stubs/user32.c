@@ -1,6 +1,6 @@
 /*
  * A stand-in for the window system's message registry (user32), for Mono where there is none.
- * Only the two functions that src/Program.cs calls. Built by the build as user32.dll beside the exe.
+ * Only the two functions that src/Program.cs calls.
  */
 #include <stdint.h>
 #include <stdio.h>

@@ -68,8 +68,11 @@ public class Tests
     }
     [Fact] public void ResolveHandsOutOnlyTheWebView2Assemblies()
     {
-        foreach (var name in new[] {"Microsoft.Web.WebView2.Core", "Microsoft.Web.WebView2.WinForms"})
-            Assert.Equal(name, ((Assembly)Call("Resolve", null, new ResolveEventArgs(name + ", Version=1.0.0.0, Culture=neutral"))).GetName().Name);
+        foreach (var name in new[] {"Microsoft.Web.WebView2.Core", "Microsoft.Web.WebView2.WinForms"}) {
+            var first = (Assembly)Call("Resolve", null, new ResolveEventArgs(name + ", Version=1.0.0.0, Culture=neutral"));
+            Assert.Equal(name, first.GetName().Name);
+            Assert.Same(first, Call("Resolve", null, new ResolveEventArgs(name)));
+        }
         Assert.Null(Call("Resolve", null, new ResolveEventArgs("System.Xml")));
     }
     static Action<GameWindow, Page> Send(params string[] lines) => (w, p) => { foreach (var line in lines) p.Lines.Add(line); };

@@ -1,6 +1,6 @@
 /*
  * A stand-in for the WebView2 runtime, for Mono: only what src/Program.cs calls. The page side is the
- * README's line protocol on standard input and output. Events are raised on the UI thread.
+ * README's line protocol on standard input and output.
  */
 using System;
 using System.Collections.Generic;
