@@ -1,4 +1,4 @@
-// Job 9: the game page in headless Chromium, served at the program's URL with the program's own headers.
+// The game page in headless Chromium, served at the program's URL with the program's own headers.
 const test = require('node:test'), assert = require('node:assert'), fs = require('fs');
 const src = __dirname + '/../src/';
 const headers = Object.fromEntries(fs.readFileSync(src + 'Program.cs', 'utf8').match(/"(Content-Type: [^"]*)"/)[1]
