@@ -107,7 +107,7 @@ sealed class GameWindow : System.Windows.Forms.Form
     const string GameUrl = "https://mahjong.invalid/", Homepage = "https://homepage.example/";
     readonly WebView2 web = new WebView2(); readonly string loader;
     bool ready, full, closing, allowClose;
-    System.Drawing.Rectangle windowRect; System.Windows.Forms.FormWindowState previous;
+    Rectangle windowRect; System.Windows.Forms.FormWindowState previous;
     System.Windows.Forms.Label loading;
 
     public GameWindow(string folder)
@@ -233,7 +233,7 @@ sealed class GameWindow : System.Windows.Forms.Form
                 var save = web.ExecuteScriptAsync("if(started&&!modal.open)tick();save();");
                 if (await Task.WhenAny(save, Task.Delay(1200)) == save) await save;
             } catch (InvalidOperationException) {
-            } catch (System.Runtime.InteropServices.COMException) {}
+            } catch (COMException) {}
             allowClose = true;
             // Closes again after the save, and allowClose now lets this close go through.
             if (!IsDisposed) BeginInvoke(new Action(Close));
